@@ -38,7 +38,8 @@ namespace Talnenor.Launcher
             BackColor = Back;
             // Scales the base 1000×600 client size by the monitor DPI; at 144 DPI the factor is
             // 1.5 and the size 1500×900.
-            var scale = DeviceDpi / 96f;
+            float scale;
+            using (var g = CreateGraphics()) scale = g.DpiX / 96f;
             ClientSize = new Size((int)(1000 * scale), (int)(600 * scale));
             // A failed icon extraction leaves the default icon.
             try { Icon = Icon.ExtractAssociatedIcon(exe); } catch (Exception) { }
