@@ -4,7 +4,7 @@ var TEXT = {
   ru: {
     play: 'Играть', quickUpdate: 'Обновить', fullUpdate: 'Проверить файлы', pause: 'Пауза', resume: 'Продолжить',
     language: 'Язык', threads: 'Потоки', speedLimit: 'Скорость, КБ/с (0 — без предела)', autoUpdate: 'Обновлять при запуске',
-    save: 'Сохранить', left: 'осталось', errors: 'ошибки', starting: 'Запуск', checking: 'Проверка обновлений',
+    save: 'Сохранить', left: 'осталось', errors: 'ошибки', mb: 'МБ', kbs: 'КБ/с', s: 'с', starting: 'Запуск', checking: 'Проверка обновлений',
     updatingLauncher: 'Обновление лаунчера', verifying: 'Проверка файлов', downloading: 'Загрузка', paused: 'Пауза',
     ready: 'Готово', needsUpdate: 'Нужно обновление', offline: 'Нет связи', error: 'Ошибка', idle: 'Остановлено',
     err_corrupt: 'данные сервера повреждены', err_unreachable: 'сервер недоступен',
@@ -15,7 +15,7 @@ var TEXT = {
   en: {
     play: 'Play', quickUpdate: 'Update', fullUpdate: 'Check files', pause: 'Pause', resume: 'Resume',
     language: 'Language', threads: 'Threads', speedLimit: 'Speed, KB/s (0 — no limit)', autoUpdate: 'Update on start',
-    save: 'Save', left: 'left', errors: 'errors', starting: 'Starting', checking: 'Checking for updates',
+    save: 'Save', left: 'left', errors: 'errors', mb: 'MB', kbs: 'KB/s', s: 's', starting: 'Starting', checking: 'Checking for updates',
     updatingLauncher: 'Updating the launcher', verifying: 'Checking files', downloading: 'Downloading', paused: 'Paused',
     ready: 'Ready', needsUpdate: 'Update needed', offline: 'Offline', error: 'Error', idle: 'Stopped',
     err_corrupt: 'the server data is damaged', err_unreachable: 'the server is unreachable',
@@ -49,8 +49,9 @@ function render() {
   $('pause').textContent = t(state.phase === 'paused' ? 'resume' : 'pause');
   if (p && p.total > 0) {
     $('bar').value = p.done / p.total;
-    $('progress').textContent = (p.done >> 20) + ' / ' + (p.total >> 20) + ' MB, ' + (p.bytesPerSec >> 10) + ' KB/s' +
-      (p.etaSeconds >= 0 ? ', ' + t('left') + ' ' + p.etaSeconds + ' s' : '') + (p.current ? ', ' + p.current : '') +
+    $('progress').textContent = Math.round(p.done / 1048576) + ' / ' + Math.round(p.total / 1048576) + ' ' + t('mb') + ', ' +
+      Math.round(p.bytesPerSec / 1024) + ' ' + t('kbs') + (p.etaSeconds >= 0 ? ', ' + t('left') + ' ' + p.etaSeconds + ' ' + t('s') : '') +
+      (p.current ? ', ' + p.current : '') +
       (p.errors ? ', ' + t('errors') + ': ' + p.errors : '');
   }
 }
@@ -69,6 +70,7 @@ window.chrome.webview.addEventListener('message', function (e) {
 $('header').onmousedown = function (e) { if (e.button === 0 && e.target.tagName !== 'BUTTON') send('drag'); };
 ['minimize', 'close', 'play', 'quickUpdate', 'fullUpdate'].forEach(function (id) { $(id).onclick = function () { send(id); }; });
 $('pause').onclick = function () { send(state.phase === 'paused' ? 'resume' : 'pause'); };
+$('settings').language.onchange = function (e) { send('setLanguage', { lang: e.target.value }); };
 $('settings').onsubmit = function (e) {
   var f = e.target;
   e.preventDefault();
