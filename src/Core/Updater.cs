@@ -68,7 +68,9 @@ namespace Talnenor.Launcher.Core
             {
                 string sha;
                 using (var s = File.OpenRead(probe.FullPath(f.Path))) sha = await CopyAsync(f.Path, s, null, ct);
-                if (Matches(sha, f)) Record(state, probe, f); else plan.Download.Add(f);
+                if (Matches(sha, f)) { Record(state, probe, f); continue; }
+                plan.Download.Add(f);
+                lock (state) state.Files.Remove(f.Path);
             }
             lock (state) state.Save(_statePath);
 
