@@ -95,9 +95,13 @@ namespace Microsoft.Web.WebView2.Core
             while ((line = Console.ReadLine()) != null)
             {
                 var json = line.Trim();
+                // As from the real control, a handler's exception goes to Application.ThreadException.
                 if (json.Length > 0)
-                    _owner.BeginInvoke(new Action(() => WebMessageReceived?.Invoke(this,
-                        new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = json })));
+                    _owner.BeginInvoke(new Action(() =>
+                    {
+                        try { WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = json }); }
+                        catch (Exception ex) { Application.OnThreadException(ex); }
+                    }));
             }
         }
 
