@@ -185,10 +185,18 @@ namespace Talnenor.Launcher
         {
             // Builds a Quick plan on a worker thread, since DiskProbe reads the game folder; the
             // state becomes ready only when nothing needs downloading, verifying or deleting.
-            var plan = await Task.Run(() => Planner.Make(_manifest, _state, _settings.Language,
-                UpdateMode.Quick, new DiskProbe(_root)));
-            if (plan.Download.Count + plan.Verify.Count + plan.Delete.Count == 0) SetState("ready", true);
-            else SetState("needsUpdate", false);
+            try
+            {
+                var plan = await Task.Run(() => Planner.Make(_manifest, _state, _settings.Language,
+                    UpdateMode.Quick, new DiskProbe(_root)));
+                if (plan.Download.Count + plan.Verify.Count + plan.Delete.Count == 0) SetState("ready", true);
+                else SetState("needsUpdate", false);
+            }
+            catch (Exception ex)
+            {
+                _log.Write("tikrinimo klaida: " + ex);
+                SetState("error", false, "err_generic", ex.Message);
+            }
         }
 
         async Task UpdateAsync(UpdateMode mode)

@@ -30,7 +30,7 @@ def write_signed(key, path, value):
 
 
 def main():
-    a = argparse.ArgumentParser(description="update server stand-in")
+    a = argparse.ArgumentParser()
     a.add_argument("game")
     a.add_argument("out")
     a.add_argument("--port", type=int, default=8080)
@@ -39,8 +39,7 @@ def main():
     a.add_argument("--launcher", required=True)
     a.add_argument("--launcher-version", default="1.0.0")
     a.add_argument("--name", default="Talnenor")
-    a.add_argument("--notice", default="")
-    a.add_argument("--link", action="append", default=[], metavar="ID,URL,RU,EN")
+    a.add_argument("--link", action="append", default=[])
     o = a.parse_args()
     channel = os.path.join(o.out, o.channel)
     shutil.rmtree(channel, ignore_errors=True)
@@ -62,8 +61,7 @@ def main():
         "channel": o.channel, "serverName": o.name, "manifestUrl": o.channel + "/manifest.json",
         "launcher": {"version": o.launcher_version, "url": o.channel + "/Launcher.exe",
                      "size": os.path.getsize(o.launcher), "sha256": sha256(o.launcher)},
-        "links": [dict(zip(("id", "url", "ru", "en"), link.split(",", 3))) for link in o.link],
-        "notice": {"ru": o.notice, "en": o.notice}, "launch": {}})
+        "links": [dict(zip(("id", "url", "ru", "en"), link.split(",", 3))) for link in o.link], "launch": {}})
     print(f"serving {o.out} on http://127.0.0.1:{o.port}/", flush=True)
     handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=o.out)
     http.server.ThreadingHTTPServer(("127.0.0.1", o.port), handler).serve_forever()
