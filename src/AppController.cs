@@ -56,7 +56,7 @@ namespace Talnenor.Launcher
             _pubKey = Resources.ReadText("public_key.xml");
             // The loaded settings are saved back at once, so settings.json on disk always matches
             // what Load produced.
-            _settings = Settings.Load(SettingsPath, System.Globalization.CultureInfo.CurrentUICulture.Name);
+            _settings = Settings.Load(SettingsPath, CultureInfo.CurrentUICulture.Name);
             _settings.Save(SettingsPath);
             _state = LocalState.Load(StatePath);
             // MaxLauncherVersion records the highest launcher version seen; raising it to the
