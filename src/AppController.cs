@@ -333,8 +333,7 @@ namespace Talnenor.Launcher
         /// </summary>
         void OpenLink(string id)
         {
-            var link = _info?.Links?.FirstOrDefault(l => l.Id == id);
-            var url = link == null ? null : link.Url;
+            var url = _info?.Links?.FirstOrDefault(l => l.Id == id)?.Url;
             if (string.IsNullOrEmpty(url)) return;
             if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                 !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
